@@ -95,7 +95,7 @@ sealed class LocalDiscovery : IDisposable
             });
             response.ContentType = "application/json; charset=utf-8";
             response.ContentLength64 = body.Length;
-            response.OutputStream.Write(body);
+            response.OutputStream.Write(body, 0, body.Length);
             response.Close();
         }
         catch
