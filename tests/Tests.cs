@@ -11,9 +11,13 @@ namespace WarPOSBorg.Tests;
 
 public abstract class AgentTest
 {
-    // Under Mono the local application data folder follows XDG_DATA_HOME: each test gets its own.
-    protected AgentTest() => Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
+    // Under Mono the local application data folder follows XDG_DATA_HOME: each test starts it empty.
+    protected AgentTest()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "WarPOSBorg.Tests");
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(folder).FullName);
+    }
 
     // Sent from the thread pool: WinForms objects leave a synchronization context with no loop here.
     protected static HttpResponseMessage Send(string method, string path, string? origin)
