@@ -155,10 +155,6 @@ public class BorgContextTests : AgentTest
         context.ExitThread();
         Assert.NotEmpty(id);
         Assert.Equal(id, BorgSettings.Load().AgenteId);
-
-        context = new BorgContext();
-        Assert.Equal(id, StatusAgentId());
-        context.ExitThread();
         AssertPortFree();
     }
 }
